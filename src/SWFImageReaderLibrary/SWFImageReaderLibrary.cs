@@ -229,7 +229,8 @@ namespace SWFImageReaderLibrary
                         var h = bitmap.Height;
 
                         var alpha = SwfReader.Decompress(objTag.CompressedAlphaData, (uint)(w * h)); // use forked ddw.swf library.
-                        objBitmap = bitmap.Clone(new System.Drawing.Rectangle(0, 0, w, h), System.Drawing.Imaging.PixelFormat.Format32bppPArgb);
+                        objBitmap = new Bitmap(w, h, System.Drawing.Imaging.PixelFormat.Format32bppPArgb);
+                        using (var g = Graphics.FromImage(objBitmap)) { g.DrawImage(bitmap, 0, 0, w, h); }
                         var bitmapData = objBitmap.LockBits(new Rectangle(0, 0, w, h), System.Drawing.Imaging.ImageLockMode.ReadWrite, objBitmap.PixelFormat);
                         try
                         {
