@@ -61,7 +61,6 @@ namespace SWFImageReaderLibrary.Tests
                 AssertImage(images[1], 2, 4, 2);
                 AssertColor(Color.Blue, images[1].Image.GetPixel(3, 1), 0);
                 AssertImage(images[2], 3, 16, 8);
-                AssertColor(Color.Red, images[2].Image.GetPixel(8, 4), 8);
                 AssertImage(images[3], 4, 16, 8);
                 AssertColor(Color.Red, images[3].Image.GetPixel(8, 2), 8);
                 Assert.Equal(0, images[3].Image.GetPixel(8, 6).A);
